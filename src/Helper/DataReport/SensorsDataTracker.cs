@@ -59,7 +59,7 @@ namespace GCUServicePlugin.Helper.DataReport
 
         public static async void InitSensorsServerUrl()
         {
-            server = "https://sensorsdata.analytics.example:8106/sa?project=production";
+            server = Environment.GetEnvironmentVariable("DOUDOU_SENSORS_SERVER") ?? "https://sensorsdata.analytics.example:8106/sa?project=production";
         }
 
         public static Dictionary<string, object> GetSensorPredefinedCommonProperties()
