@@ -48,12 +48,13 @@ namespace GCUServicePlugin.Tests
         public void GetDoudouInstallPathIsNullWhenNothingIsInstalled()
         {
             Registry.LocalMachine.DeleteSubKeyTree(DoudouKey, false);
-            int launchClicks = standIns.Records().Count(record => record.TryGetProperty("event", out var name) && name.GetString() == TrackEvents.AppLaunchClick);
+            Func<int> launchClicks = () => standIns.Records().Count(record => record.TryGetProperty("event", out var name) && name.GetString() == TrackEvents.AppLaunchClick);
+            int launchClicksBefore = launchClicks();
 
             Assert.Null(GCUServiceManager.GetDoudouInstallPath());
 
             Assert.False(LastRecord(TrackEvents.ResourcesDetect).GetProperty("is_doudou").GetBoolean());
-            Assert.Equal(launchClicks + 1, standIns.Records().Count(record => record.TryGetProperty("event", out var name) && name.GetString() == TrackEvents.AppLaunchClick));
+            Assert.Equal(launchClicksBefore + 1, launchClicks());
         }
 
         [Fact]

@@ -180,21 +180,18 @@ namespace SensorsData.Analytics
 
         private void Add(string type, string eventName, string distinctId, Dictionary<string, object> properties, string originalId = null)
         {
-            var record = new Dictionary<string, object>
-            {
-                ["type"] = type,
-                ["distinct_id"] = distinctId,
-                ["time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                ["properties"] = properties,
-            };
+            var record = new Dictionary<string, object> { ["type"] = type };
             if (eventName != null)
             {
                 record["event"] = eventName;
             }
+            record["distinct_id"] = distinctId;
             if (originalId != null)
             {
                 record["original_id"] = originalId;
             }
+            record["time"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            record["properties"] = properties;
             consumer.Send(record);
         }
     }
