@@ -23,10 +23,15 @@ namespace GCUServicePlugin.Tests
             this.standIns = standIns;
         }
 
+        private IEnumerable<JsonElement> Events(string eventName)
+        {
+            return standIns.Records().Where(record => record.TryGetProperty("event", out var name) && name.GetString() == eventName);
+        }
+
         private JsonElement LastRecord(string eventName)
         {
             DataReporter.Flush();
-            return standIns.Records().Last(record => record.TryGetProperty("event", out var name) && name.GetString() == eventName).GetProperty("properties");
+            return Events(eventName).Last().GetProperty("properties");
         }
 
         [Fact]
@@ -48,13 +53,12 @@ namespace GCUServicePlugin.Tests
         public void GetDoudouInstallPathIsNullWhenNothingIsInstalled()
         {
             Registry.LocalMachine.DeleteSubKeyTree(DoudouKey, false);
-            Func<int> launchClicks = () => standIns.Records().Count(record => record.TryGetProperty("event", out var name) && name.GetString() == TrackEvents.AppLaunchClick);
-            int launchClicksBefore = launchClicks();
+            int launchClicksBefore = Events(TrackEvents.AppLaunchClick).Count();
 
             Assert.Null(GCUServiceManager.GetDoudouInstallPath());
 
             Assert.False(LastRecord(TrackEvents.ResourcesDetect).GetProperty("is_doudou").GetBoolean());
-            Assert.Equal(launchClicksBefore + 1, launchClicks());
+            Assert.Equal(launchClicksBefore + 1, Events(TrackEvents.AppLaunchClick).Count());
         }
 
         [Fact]
