@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -155,6 +156,50 @@ namespace GCUServicePlugin.Tests
                 .Where(record => record.GetProperty("properties").TryGetProperty("marker", out var value) && value.GetString() == marker)
                 .Select(record => record.GetProperty("type").GetString());
             Assert.Equal(new[] { "profile_set", "profile_set_once", "profile_append", "profile_increment" }, types);
+
+            // A tracker that fails to start (no display to read the screen size from) must not take the host down.
+            var domain = AppDomain.CreateDomain("no display", null, AppDomain.CurrentDomain.SetupInformation);
+            string display = Environment.GetEnvironmentVariable("DISPLAY");
+            Environment.SetEnvironmentVariable("DISPLAY", null);
+            try
+            {
+                domain.DoCallBack(() =>
+                {
+                    var context = new CatchingContext();
+                    SynchronizationContext.SetSynchronizationContext(context);
+                    var noDisplay = new Dictionary<string, object> { ["marker"] = "no display" };
+                    DataReporter.SetUserProfile(noDisplay);
+                    DataReporter.SetUserProfileOnce(noDisplay);
+                    DataReporter.SetUserProfileAppend(noDisplay);
+                    DataReporter.SetUserProfileIncrement(noDisplay);
+                    SynchronizationContext.SetSynchronizationContext(null);
+                    AppDomain.CurrentDomain.SetData("escaped", context.Escaped);
+                });
+                Assert.Equal(0, domain.GetData("escaped"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+                AppDomain.Unload(domain);
+            }
+        }
+
+        /// <summary>Counts the exceptions that async void methods hand to it, instead of raising them on the thread pool.</summary>
+        private class CatchingContext : SynchronizationContext
+        {
+            public int Escaped;
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try
+                {
+                    callback(state);
+                }
+                catch (Exception)
+                {
+                    Escaped++;
+                }
+            }
         }
 
         [Fact]

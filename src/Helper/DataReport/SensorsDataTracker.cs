@@ -126,38 +126,66 @@ namespace GCUServicePlugin.Helper.DataReport
         }
 
         /// <summary>
-        /// Unlike TrackEvent, the profile methods have no try/catch here, so an exception escapes
-        /// an async void method.
+        /// Like TrackEvent, the profile methods log an exception instead of letting it escape an
+        /// async void method.
         /// </summary>
         public static async void SetUserProfile(Dictionary<string, object> props)
         {
-            if (!string.IsNullOrEmpty(server))
+            try
             {
-                Instance.sensorsDataTracker.SetUserProfile(props);
+                if (!string.IsNullOrEmpty(server))
+                {
+                    Instance.sensorsDataTracker.SetUserProfile(props);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.LogError(ex, "SetUserProfile error");
             }
         }
 
         public static async void SetUserProfileOnce(Dictionary<string, object> props)
         {
-            if (!string.IsNullOrEmpty(server))
+            try
             {
-                Instance.sensorsDataTracker.SetUserProfileOnce(props);
+                if (!string.IsNullOrEmpty(server))
+                {
+                    Instance.sensorsDataTracker.SetUserProfileOnce(props);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.LogError(ex, "SetUserProfileOnce error");
             }
         }
 
         public static async void SetUserProfileAppend(Dictionary<string, object> props)
         {
-            if (!string.IsNullOrEmpty(server))
+            try
             {
-                Instance.sensorsDataTracker.SetUserProfileAppend(props);
+                if (!string.IsNullOrEmpty(server))
+                {
+                    Instance.sensorsDataTracker.SetUserProfileAppend(props);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.LogError(ex, "SetUserProfileAppend error");
             }
         }
 
         public static async void SetUserProfileIncrement(Dictionary<string, object> props)
         {
-            if (!string.IsNullOrEmpty(server))
+            try
             {
-                Instance.sensorsDataTracker.SetUserProfileIncrement(props);
+                if (!string.IsNullOrEmpty(server))
+                {
+                    Instance.sensorsDataTracker.SetUserProfileIncrement(props);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.LogError(ex, "SetUserProfileIncrement error");
             }
         }
 
@@ -289,7 +317,7 @@ namespace GCUServicePlugin.Helper.DataReport
                 foreach (var pair in props)
                 {
                     // Values of unsupported types are sent as JSON strings. A null value fails
-                    // both checks and then throws inside ToJson. A duplicate key cannot occur
+                    // both checks and is sent as the text "null". A duplicate key cannot occur
                     // because the source is a dictionary.
                     newProps.Add(pair.Key, IsValidPropertyType(pair.Value) ? pair.Value : pair.Value.ToJson());
                 }

@@ -34,22 +34,23 @@ namespace GCUServicePlugin.Helper.Device
             {
                 try
                 {
-                    var searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
-
-                    var collection = searcher.Get();
-                    // Starts empty so that a query returning no rows caches "" rather than null.
-                    _MachineName = "";
-                    foreach (System.Management.ManagementObject obj in collection)
+                    using (var searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem"))
+                    using (var collection = searcher.Get())
                     {
-                        var manufacturer = obj["Manufacturer"]?.ToString(); // 制造商（品牌）
-                        var model = obj["Model"]?.ToString();                // 型号
+                        // Starts empty so that a query returning no rows caches "" rather than null.
+                        _MachineName = "";
+                        foreach (System.Management.ManagementObject obj in collection)
+                        {
+                            var manufacturer = obj["Manufacturer"]?.ToString(); // 制造商（品牌）
+                            var model = obj["Model"]?.ToString();                // 型号
 
-                        // Only the model is kept, and with several rows the last one wins; the
-                        // manufacturer is just printed.
-                        _MachineName = model;
+                            // Only the model is kept, and with several rows the last one wins; the
+                            // manufacturer is just printed.
+                            _MachineName = model;
 
-                        Console.WriteLine("Manufacturer: " + manufacturer);
-                        Console.WriteLine("Model: " + model);
+                            Console.WriteLine("Manufacturer: " + manufacturer);
+                            Console.WriteLine("Model: " + model);
+                        }
                     }
                 }
                 catch (Exception ex)
