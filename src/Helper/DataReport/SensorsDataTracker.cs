@@ -236,12 +236,11 @@ namespace GCUServicePlugin.Helper.DataReport
             // supplied a different callback.
             IConsumer consumer = new NewClientConsumer(serverUrl, localLogFilePath, 10, 10000, new OnFailedCallback(), ScheduledStyle.InsertIntervalTime, 1000);
             sa = new SensorsAnalytics(consumer, false);
-            var output = PreprocessProperties(predefinedCommonProperties);
-            var pCore = output.Item2;
+            var superProperties = PreprocessProperties(predefinedCommonProperties).Item2;
             // $is_login_id is removed from the shared properties so that each event carries its
             // own value, which is set per call.
-            pCore.Remove("$is_login_id");
-            sa.RegisterSuperPropperties(pCore);
+            superProperties.Remove("$is_login_id");
+            sa.RegisterSuperPropperties(superProperties);
         }
 
         public void TrackEvent(string eventName, Dictionary<string, object> props, Func<string> customDistinctIdFun = null)
