@@ -339,7 +339,6 @@ namespace GCUServicePlugin.Helper.DataReport
                     || value is ulong
                     || value is decimal
                     || value is float
-                    || value is float
                     || value is double;
         }
 
