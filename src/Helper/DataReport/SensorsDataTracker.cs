@@ -245,7 +245,7 @@ namespace GCUServicePlugin.Helper.DataReport
 
         public void TrackEvent(string eventName, Dictionary<string, object> props, Func<string> customDistinctIdFun = null)
         {
-            SafeExcute(() =>
+            SafeExecute(() =>
             {
                 (string distinctId, Dictionary<string, object> processProps)  = PreprocessProperties(props, customDistinctIdFun);
                 sa.Track(distinctId, eventName, processProps);
@@ -255,7 +255,7 @@ namespace GCUServicePlugin.Helper.DataReport
 
         public void TrackSignUp(string uid)
         {
-            SafeExcute(() =>
+            SafeExecute(() =>
             {
                 this.uid = uid;
                 sa.TrackSignUp(uid, deviceId);
@@ -264,7 +264,7 @@ namespace GCUServicePlugin.Helper.DataReport
 
         public void SetUserProfile(Dictionary<string, object> props)
         {
-            SafeExcute(() =>
+            SafeExecute(() =>
             {
                 (string distinctId, Dictionary<string, object> processProps) = PreprocessProperties(props);
 
@@ -274,7 +274,7 @@ namespace GCUServicePlugin.Helper.DataReport
 
         public void SetUserProfileOnce(Dictionary<string, object> props)
         {
-            SafeExcute(() =>
+            SafeExecute(() =>
             {
                 (string distinctId, Dictionary<string, object> processProps) = PreprocessProperties(props);
 
@@ -284,7 +284,7 @@ namespace GCUServicePlugin.Helper.DataReport
 
         public void SetUserProfileIncrement(Dictionary<string, object> props)
         {
-            SafeExcute(() =>
+            SafeExecute(() =>
             {
                 (string distinctId, Dictionary<string, object> processProps) = PreprocessProperties(props);
                 sa.ProfileIncrement(distinctId, processProps);
@@ -293,7 +293,7 @@ namespace GCUServicePlugin.Helper.DataReport
 
         public void SetUserProfileAppend(Dictionary<string, object> props)
         {
-            SafeExcute(() =>
+            SafeExecute(() =>
             {
                 (string distinctId, Dictionary<string, object> processProps) = PreprocessProperties(props);
                 sa.ProfileAppend(distinctId, processProps);
@@ -348,7 +348,7 @@ namespace GCUServicePlugin.Helper.DataReport
             return IsNumber(value) || value is string || value is DateTime || value is bool || value is List<string>;
         }
 
-        private void SafeExcute(Action action)
+        private void SafeExecute(Action action)
         {
             if (Interlocked.Read(ref isDisposed) == 1)
             {
