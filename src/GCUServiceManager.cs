@@ -33,7 +33,7 @@ namespace GCUServicePlugin
             }
             // Every outcome of the configure step, success or error code, is reported as
             // ConfigResult before being returned.
-            int result = await CommonHandle.ConfigureDoudouResoures(resourcePath, downloadPath, callbackFun);
+            int result = await CommonHandle.ConfigureDoudouResources(resourcePath, downloadPath, callbackFun);
             DataReporter.TrackEvent(TrackEvents.ConfigResult, new Dictionary<string, object>
             {
                 ["result"] = result

@@ -56,7 +56,7 @@ namespace GCUServicePlugin.Common
         /// <summary>
         /// 获取版本信息，下载安装包并静默安装到resourcePath
         /// </summary>
-        public static async Task<int> ConfigureDoudouResoures(string resourcePath, string downloadPath, Action<string> callbackFun)
+        public static async Task<int> ConfigureDoudouResources(string resourcePath, string downloadPath, Action<string> callbackFun)
         {
             try
             {
@@ -135,7 +135,7 @@ namespace GCUServicePlugin.Common
             }
             catch (Exception ex)
             {
-                LogUtil.LogError(ex, "ConfigureDoudouResoures error");
+                LogUtil.LogError(ex, "ConfigureDoudouResources error");
                 return (int)Config.ErrorCode.ConfigureFailed;
             }
         }
